@@ -1,6 +1,9 @@
 using System.Globalization;
+using System.IO;
 using System.Text;
-using Mint.Capture;
+using System.Runtime.InteropServices;
+using System.Windows.Media.Imaging;
+using SkiaSharp;
 
 namespace Shutter.Core;
 
@@ -83,6 +86,29 @@ public static class Export
     {
         try { return when.ToString(format, CultureInfo.InvariantCulture); }
         catch (FormatException) { return when.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture); }
+    }
+
+    /// <summary>The file's bytes: PNG, and JPEG at the quality, with WPF's encoders; WebP with SkiaSharp, lossless,
+    /// so that it is as exact as PNG.</summary>
+    public static byte[] Encode(BitmapSource image, string format, int quality)
+    {
+        if (format == "webp")
+        {
+            var info = new SKImageInfo(image.PixelWidth, image.PixelHeight, SKColorType.Bgra8888, SKAlphaType.Unpremul);
+            using var bitmap = new SKBitmap(info);
+            var pixels = Pix.Bytes(image);
+            Marshal.Copy(pixels, 0, bitmap.GetPixels(), pixels.Length);
+            using var data = bitmap.PeekPixels().Encode(new SKWebpEncoderOptions(SKWebpEncoderCompression.Lossless, 100))
+                ?? throw new InvalidOperationException("The picture could not be encoded as WebP.");
+            return data.ToArray();
+        }
+        BitmapEncoder encoder = format is "jpg" or "jpeg"
+            ? new JpegBitmapEncoder { QualityLevel = Math.Clamp(quality, 1, 100) }
+            : new PngBitmapEncoder();
+        encoder.Frames.Add(BitmapFrame.Create(image));
+        using var stream = new MemoryStream();
+        encoder.Save(stream);
+        return stream.ToArray();
     }
 
     // Never overwrite an export: a second capture with the same name gets a " (2)".

@@ -1,4 +1,6 @@
 using System.Data;
+using System.IO;
+using System.Windows.Media.Imaging;
 using Microsoft.Data.Sqlite;
 
 namespace Shutter.Core;
@@ -205,4 +207,139 @@ public sealed class Db : IDisposable
     // What a retention pass takes: everything captured before `before`, except
     // what's been starred - a favourite is the one thing the user said to keep.
     public List<CaptureRow> Expired(long before) => [.. Find(new LibraryQuery(To: before, Sort: "newest", Limit: 100000)).Where(r => !r.Favourite)];
+}
+
+/// <summary>
+/// Every capture, kept: the original and its thumbnail in the store, the annotations beside them, the row in the
+/// database. Its settings (folder, name pattern, counter, format, quality, retention) come from the Db it is given.
+/// </summary>
+public sealed class Library(Db db)
+{
+    private const int ThumbBox = 320;
+
+    /// <summary>Raised after every change, on whatever thread made it.</summary>
+    public event Action? Changed;
+
+    private Settings Cfg => db.Settings;
+
+    public CaptureRow Add(Shot shot)
+    {
+        var row = new CaptureRow
+        {
+            Created = shot.TakenMs, Mode = shot.Mode, App = shot.App, Title = shot.Title,
+            Width = shot.Image.PixelWidth, Height = shot.Image.PixelHeight,
+        };
+        // The row comes first: its id names the files.
+        db.Add(row);
+        File.WriteAllBytes(row.Original, Export.Encode(shot.Image, "png", 0));
+        WriteThumb(row, shot.Image);
+        row.Bytes = new FileInfo(row.Original).Length;
+        db.Update(row);
+        Changed?.Invoke();
+        return row;
+    }
+
+    /// <summary>The finished picture written to the user's folder (or to <paramref name="exactPath"/>). Throws
+    /// when it cannot be written.</summary>
+    public string Save(CaptureRow row, BitmapSource image, string? format = null, string? exactPath = null)
+    {
+        var cfg = Cfg;
+        format ??= cfg.Format;
+        var path = exactPath ?? Export.FreePath(cfg.Folder, Export.Name(cfg.NamePattern, row, cfg.Counter), format);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllBytes(path, Export.Encode(image, format, cfg.JpegQuality));
+        cfg.Counter++;
+        db.SaveSettings();
+        row.Export = path;
+        WriteThumb(row, image);
+        db.Update(row);
+        Changed?.Invoke();
+        return path;
+    }
+
+    /// <summary>The original with its saved annotations; null when the original is gone.</summary>
+    public Doc? Open(CaptureRow row)
+    {
+        if (!File.Exists(row.Original)) return null;
+        var annotations = File.Exists(row.Annotations) ? File.ReadAllText(row.Annotations) : null;
+        return new Doc(Pix.Load(row.Original), annotations);
+    }
+
+    /// <summary>The picture as it stands now: with the annotations drawn in when it was edited.</summary>
+    public BitmapSource? Current(CaptureRow row)
+    {
+        var doc = Open(row);
+        if (doc is null) return null;
+        return row.Edited ? new Renderer().Flatten(doc) : doc.Base;
+    }
+
+    public void SetFavourite(CaptureRow row, bool on)
+    {
+        row.Favourite = on;
+        db.Update(row);
+        Changed?.Invoke();
+    }
+
+    /// <summary>The tags as typed ("a, b"), kept as the trimmed, non-empty entries joined by commas, so that the
+    /// tag filter can match each one whole.</summary>
+    public void SetTags(CaptureRow row, string text)
+    {
+        row.Tags = string.Join(",", text.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+        db.Update(row);
+        Changed?.Invoke();
+    }
+
+    /// <summary>Each capture's stored files to the Recycle Bin and its row removed. False, with nothing deleted,
+    /// when a file could not be moved.</summary>
+    public bool Delete(IEnumerable<CaptureRow> rows)
+    {
+        var list = rows.ToList();
+        var files = list.SelectMany(r => new[] { r.Original, r.Annotations, r.Thumb }).Where(File.Exists).ToList();
+        // A file held open by another program would stop the Recycle Bin half way, so all are checked first.
+        if (files.Any(InUse) || files.Count > 0 && !Native.Recycle(files)) return false;
+        foreach (var row in list) db.Remove(row.Id);
+        Changed?.Invoke();
+        return true;
+    }
+
+    private static bool InUse(string file)
+    {
+        try
+        {
+            using var _ = File.Open(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+            return false;
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return true; }
+    }
+
+    public void SaveAnnotations(CaptureRow row, Doc doc)
+    {
+        File.WriteAllText(row.Annotations, doc.Snapshot());
+        row.Edited = !doc.Untouched;
+        db.Update(row);
+        Changed?.Invoke();
+    }
+
+    public static void WriteThumb(CaptureRow row, BitmapSource image) =>
+        File.WriteAllBytes(row.Thumb, Export.Encode(Pix.Thumbnail(image, ThumbBox), "jpg", 85));
+
+    /// <summary>The bytes of the finished pictures still in the user's folder, the bytes of the store, and the
+    /// number of captures.</summary>
+    public (long files, long originals, long count) Usage()
+    {
+        var exports = db.Find(new LibraryQuery(Limit: int.MaxValue)).Where(r => r.ExportExists).Select(r => r.Export)
+            .Distinct(StringComparer.OrdinalIgnoreCase);
+        long files = exports.Sum(f => new FileInfo(f).Length);
+        var store = new DirectoryInfo(Paths.StoreDir);
+        long originals = store.Exists ? store.EnumerateFiles("*", SearchOption.AllDirectories).Sum(f => f.Length) : 0;
+        return (files, originals, db.Count());
+    }
+
+    /// <summary>With a retention period set, every capture older than that which is not a favourite is deleted,
+    /// one at a time, so that one file in use keeps only its own capture.</summary>
+    public void ApplyRetention()
+    {
+        if (Cfg.RetentionDays <= 0) return;
+        foreach (var row in db.Expired(Fmt.NowMs - Cfg.RetentionDays * 86_400_000L)) Delete([row]);
+    }
 }

@@ -39,7 +39,7 @@ public static class Capturer
         _ = Overlay;
         // The result is thrown away; the call is made only so its first, slower run happens before
         // a real capture. A failure here is logged and never stops start-up.
-        try { Windows.Visible(Screens.Virtual(Screens.All()), false); }
+        try { Shutter.Core.Windows.Visible(Screens.Virtual(Screens.All()), false); }
         catch (Exception ex) { Log.Write("Warm-up: " + ex.Message); }
     }
 
@@ -193,7 +193,7 @@ public static class Capturer
     {
         // The window under the centre of the area names the shot; with no window there, the
         // foreground window at freeze time is used.
-        var win = Windows.At(frame.Windows, area.X + area.Width / 2, area.Y + area.Height / 2);
+        var win = Shutter.Core.Windows.At(frame.Windows, area.X + area.Width / 2, area.Y + area.Height / 2);
         return new Shot(frame.Cut(area, pointer), mode, win?.Title ?? frame.ForegroundTitle,
                         win?.App ?? frame.ForegroundApp, area, frame.TakenMs);
     }
@@ -205,7 +205,7 @@ public static class Capturer
         {
             note.Set("Scrolling…", "Keep the mouse still. Press the shortcut again to stop.");
             note.Show();
-            var win = Windows.At(fr.Windows, area.X + area.Width / 2, area.Y + area.Height / 2);
+            var win = Shutter.Core.Windows.At(fr.Windows, area.X + area.Width / 2, area.Y + area.Height / 2);
             var progress = new Progress<string>(text => note.Set("Scrolling…", text));
             // Give the overlay a moment to be gone before pictures of the screen are taken.
             await Task.Delay(150, cancel);

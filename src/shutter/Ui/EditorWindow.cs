@@ -144,7 +144,7 @@ public sealed class EditorWindow : Window
             {
                 Width = 34, Height = 30, CornerRadius = new CornerRadius(6), Margin = new Thickness(0, 0, 2, 0),
                 Cursor = tool.Kind == "crop" ? System.Windows.Input.Cursors.SizeAll : System.Windows.Input.Cursors.Hand,
-                Child = Icons.Glyph(tool.Icon ?? tool.Kind, 16, Kit.Fg),
+                Child = Tools.Icon(tool, Kit.Fg),
             }, tool.Key is null ? tool.Name : $"{tool.Name} ({tool.Key})");
             var kind = tool.Kind;
             grip.MouseLeftButtonDown += (_, _) => SetTool(kind);

@@ -263,7 +263,7 @@ public sealed class Overlay : Window
 
     private void Hover(int x, int y)
     {
-        var top = Windows.At(Frame!.Windows, x, y);
+        var top = Shutter.Core.Windows.At(Frame!.Windows, x, y);
         if (top is null)
         {
             var m = Screens.At(Frame.Monitors, x, y);

@@ -14,8 +14,12 @@ public static class Tools
     /// Weight is the icon stroke thickness in a 20 by 20 box; Filled also fills the icon path with
     /// the stroke brush.
     /// </summary>
-    public sealed record Tool(string Kind, string Name, System.Windows.Input.Key Key, string Icon, string Tip,
-                              bool Filled = false, double Weight = 1.6);
+    public sealed record Tool(string Kind, string Name, System.Windows.Input.Key? Key, string Icon, string Tip,
+                              bool Filled = false, double Weight = 1.6)
+    {
+        /// <summary>Whether the tool changes the picture: every tool but Select and Crop draws on it.</summary>
+        public bool Modifying => Kind is not (Select or Crop);
+    }
 
     /// <summary>
     /// Kind is the identifier the rest of the code compares against, so it must stay unique and
