@@ -60,6 +60,8 @@ public sealed class Overlay : Window
 
     public Overlay()
     {
+        // No frame, so the picture's pixels lie exactly on the screen's; Place puts the window over the whole desktop.
+        WindowStyle = WindowStyle.None; ResizeMode = ResizeMode.NoResize; ShowInTaskbar = false; Title = "Shutter capture";
         _surface = new(this);
         _root = new Grid { Children = { _picture, _surface }, LayoutTransform = _unscale };
         Content = _root;
