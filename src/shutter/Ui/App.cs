@@ -13,7 +13,7 @@ namespace Shutter.Ui;
 public sealed class App : Application
 {
     const int VkSnapshot = 0x2C;
-    const string IconUri = "pack://application:,,,/Shutter;component/Resources/AppIcon.ico";
+    public const string IconUri = "pack://application:,,,/Shutter;component/Resources/AppIcon.ico";
 
     public static Db Data { get; private set; } = null!;
     public static Settings Cfg => Data.Settings;

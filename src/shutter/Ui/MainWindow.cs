@@ -20,7 +20,7 @@ public sealed class MainWindow : Window
         Width = 1040; Height = 740; MinWidth = 640; MinHeight = 420;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         Kit.Dress(this);
-        Icon = BitmapFrame.Create(new Uri("pack://application:,,,/Shutter;component/Resources/AppIcon.ico"));
+        Icon = BitmapFrame.Create(new Uri(App.IconUri));
 
         var nav = new StackPanel { Width = 180, Margin = new Thickness(12, 20, 0, 12) };
         foreach (var page in _pages)
