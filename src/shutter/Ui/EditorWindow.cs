@@ -91,7 +91,7 @@ public sealed class EditorWindow : Window
         catch (Exception e) { Toast.Say("That file could not be opened", e.Message); return null; }
     }
 
-    static EditorWindow Show(EditorWindow editor) { editor.Show(); editor.Activate(); return editor; }
+    static EditorWindow Show(EditorWindow editor) { Open.Add(editor); editor.Show(); editor.Activate(); return editor; }
 
     public static void CloseAll() { foreach (var e in Open.ToList()) e.Close(); }
 

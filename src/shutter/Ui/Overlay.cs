@@ -166,7 +166,7 @@ public sealed class Overlay : Window
     {
         if (Frame is null) return;
         Aim = new WinPoint { X = x, Y = y };
-        if (Mode == Pick.Window) { Hover(x, y); return; }
+        if (Mode == Pick.Window) { Hover(x, y); _surface.InvalidateVisual(); return; }
 
         var b = Frame.Bounds;
         // The cursor is clamped to the last pixel inside the frame, because a new rectangle's far
